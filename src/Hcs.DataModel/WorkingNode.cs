@@ -1,0 +1,365 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using torneTec.HostCoreServer.DataModel;
+using torneTec.HostCoreServer.DataModelActions;
+using torneTec.HostCoreServer.ListOperations;
+
+namespace torneTec.HostCoreServer
+{
+	[DebuggerDisplay("{Name,nq} has {Count} children")]
+	[Serializable]
+	public class WorkingNode : WorkingElement, IWorkingNode
+	{
+		[NonSerialized]
+		[DebuggerBrowsable(DebuggerBrowsableState.RootHidden)]
+		private readonly IDictionary<string, IWorkingElement> collection = new Dictionary<string, IWorkingElement>();
+
+		public int Count
+		{
+			get
+			{
+				return collection.Count - 2;
+			}
+		}
+
+		public bool IsReadOnly
+		{
+			get
+			{
+				return ((ICollection<KeyValuePair<string, IWorkingElement>>)collection).IsReadOnly;
+			}
+		}
+
+		public bool IsSynchronized
+		{
+			get
+			{
+				return ((ICollection)collection).IsSynchronized;
+			}
+		}
+
+		public IWorkingElement this[string name]
+		{
+			get
+			{
+				int num = name.IndexOf('\\');
+				if (num == -1)
+				{
+					return collection[name];
+				}
+				string name2 = name.Substring(0, num);
+				string name3 = name.Substring(num + 1);
+				INamedElementCollection<IWorkingElement> namedElementCollection = collection[name2] as INamedElementCollection<IWorkingElement>;
+				if (namedElementCollection == null)
+				{
+					throw new ArgumentOutOfRangeException("name");
+				}
+				return namedElementCollection[name3];
+			}
+			set
+			{
+				if (value == null)
+				{
+					throw new ArgumentNullException("value");
+				}
+				if (value == this)
+				{
+					throw new ArgumentException("item");
+				}
+				if (name != value.Name)
+				{
+					throw new ArgumentOutOfRangeException("name");
+				}
+				base.LastCheck = default(CheckResultCode?);
+				ICollection<IWorkingElement> collection = value.Parent as ICollection<IWorkingElement>;
+				if (collection != null)
+				{
+					collection.Remove(value);
+				}
+				this.collection[name] = value;
+				value.Parent = this;
+			}
+		}
+
+		public ICollection<string> Names
+		{
+			get
+			{
+				List<string> list = new List<string>(collection.Keys);
+				list.Remove(".");
+				list.Remove("..");
+				return list;
+			}
+		}
+
+		public override IWorkingElement Parent
+		{
+			get
+			{
+				return base.Parent;
+			}
+			set
+			{
+				collection[".."] = value;
+				base.Parent = value;
+			}
+		}
+
+		public object SyncRoot
+		{
+			get
+			{
+				return ((ICollection)collection).SyncRoot;
+			}
+		}
+
+		public WorkingNode(ConsistentNode consistent)
+			: base(consistent)
+		{
+			collection.Add(".", this);
+			collection.Add("..", null);
+		}
+
+		public void Add(IWorkingElement item)
+		{
+			if (item == null)
+			{
+				throw new ArgumentNullException("item");
+			}
+			if (item == this)
+			{
+				throw new ArgumentException("item");
+			}
+			ICollection<IWorkingElement> collection = item.Parent as ICollection<IWorkingElement>;
+			if (collection != null)
+			{
+				collection.Remove(item);
+			}
+			this.collection.Add(item.Name, item);
+			item.Parent = this;
+		}
+
+		public override CheckResultCode Check()
+		{
+			if ((!base.LastCheck.HasValue && base.CheckMode == CheckMode.OnDemand) || base.CheckMode == CheckMode.WhenElementsChanged)
+			{
+				return InternalCheck((IWorkingElement element) => element.Check());
+			}
+			return base.LastCheck.Value;
+		}
+
+		public void Clear()
+		{
+			base.LastCheck = null;
+			collection.Clear();
+			collection.Add(".", this);
+			collection.Add("..", Parent);
+		}
+
+		public override bool Commit()
+		{
+			if ((((Check()) & CheckResultCode.Error) != CheckResultCode.Error))
+			{
+				InternalCommit(delegate(IWorkingElement element)
+				{
+					element.Commit();
+				});
+				return true;
+			}
+			return false;
+		}
+
+		public bool Contains(IWorkingElement item)
+		{
+			return collection.Values.Contains(item);
+		}
+
+		public bool Contains(string name)
+		{
+			return collection.ContainsKey(name);
+		}
+
+		public void CopyTo(Array array, int index)
+		{
+			IList list = new List<IWorkingElement>(Count);
+			foreach (IWorkingElement item in this)
+			{
+				list.Add(item);
+			}
+			list.CopyTo(array, index);
+		}
+
+		public void CopyTo(IWorkingElement[] array, int arrayIndex)
+		{
+			List<IWorkingElement> list = new List<IWorkingElement>(Count);
+			foreach (IWorkingElement item in this)
+			{
+				list.Add(item);
+			}
+			list.CopyTo(array, arrayIndex);
+		}
+
+		public override CheckResultCode ForcedCheck()
+		{
+			return InternalCheck((IWorkingElement element) => element.ForcedCheck());
+		}
+
+		public override IElementDiff<IWorkingElement> GetElementDiffTo(IWorkingElement element)
+		{
+			if (element is IWorkingNode)
+			{
+				return Utility.CompareNode<IWorkingElement, WorkingUnifier>(this, element);
+			}
+			return new ElementDiff<IWorkingElement>(this, element, DifferenceKind.AnotherKind);
+		}
+
+		public IEnumerator<IWorkingElement> GetEnumerator()
+		{
+			foreach (KeyValuePair<string, IWorkingElement> pairs in collection)
+			{
+				if (pairs.Key != "." && pairs.Key != "..")
+				{
+					yield return pairs.Value;
+				}
+			}
+		}
+
+		public IWorkingNode GetNode(string name)
+		{
+			return (IWorkingNode)this[name];
+		}
+
+		public override IWorkingElement GetReference()
+		{
+			return null;
+		}
+
+		public IWorkingValue GetValue(string name)
+		{
+			return (IWorkingValue)this[name];
+		}
+
+		public override void MetaCommit()
+		{
+			base.MetaCommit();
+			foreach (IWorkingElement item in this)
+			{
+				item.MetaCommit();
+			}
+		}
+
+		public bool Remove(string name)
+		{
+			base.LastCheck = null;
+			return collection.Remove(name);
+		}
+
+		public bool Remove(IWorkingElement item)
+		{
+			base.LastCheck = null;
+			item.Parent = null;
+			return collection.Remove(item.Name);
+		}
+
+		public override void SimpleCommit()
+		{
+			InternalCommit(delegate(IWorkingElement element)
+			{
+				element.SimpleCommit();
+			});
+		}
+
+		public bool TryGetElement(string name, out IWorkingElement element)
+		{
+			int num = name.IndexOf('\\');
+			if (num == -1)
+			{
+				return collection.TryGetValue(name, out element);
+			}
+			string name2 = name.Substring(0, num);
+			string name3 = name.Substring(num + 1);
+			if (collection.TryGetValue(name2, out element))
+			{
+				INamedElementCollection<IWorkingElement> namedElementCollection = element as INamedElementCollection<IWorkingElement>;
+				if (namedElementCollection != null && namedElementCollection.TryGetElement(name3, out element))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		public bool TryGetNode(string name, out IWorkingNode node)
+		{
+			IWorkingElement element;
+			bool flag = TryGetElement(name, out element);
+			if (flag)
+			{
+				node = (element as IWorkingNode);
+				if (node == null)
+				{
+					flag = false;
+				}
+			}
+			else
+			{
+				node = null;
+			}
+			return flag;
+		}
+
+		public bool TryGetValue(string name, out IWorkingValue value)
+		{
+			IWorkingElement element;
+			bool flag = TryGetElement(name, out element);
+			if (flag)
+			{
+				value = (element as IWorkingValue);
+				if (value == null)
+				{
+					flag = false;
+				}
+			}
+			else
+			{
+				value = null;
+			}
+			return flag;
+		}
+
+		System.Collections.IEnumerator IEnumerable.GetEnumerator()
+		{
+			return this.GetEnumerator();
+		}
+
+		private CheckResultCode InternalCheck(ListOperations.Func<IWorkingElement, CheckResultCode> check)
+		{
+			ResetLastCheckResult();
+			CheckResultCode checkResultCode = CheckResultCode.Success;
+			foreach (IWorkingElement item in this)
+			{
+				CheckResultCode checkResultCode2 = check(item);
+				if (checkResultCode2 != CheckResultCode.Success)
+				{
+					((CheckResultContainer)base.LastCheckResult).AddResults((CheckResultContainer)item.LastCheckResult);
+				}
+				checkResultCode |= checkResultCode2;
+			}
+			checkResultCode |= base.Check();
+			base.LastCheck = checkResultCode;
+			FireAction(this, new ValueCheckedActionEventArgs(checkResultCode));
+			return checkResultCode;
+		}
+
+		private void InternalCommit(ListOperations.Action<IWorkingElement> commit)
+		{
+			foreach (IWorkingElement item in this)
+			{
+				commit(item);
+			}
+			FireAction(this, new ActionEventArgs(ActionTarget.Committed));
+		}
+	}
+}
