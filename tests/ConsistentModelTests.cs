@@ -1,4 +1,8 @@
+using System;
+using System.Linq;
+using torneTec.Common.MessageHandler;
 using torneTec.HostCoreServer;
+using torneTec.HostCoreServer.DataModel.Messages;
 using Xunit;
 
 namespace HostCoreServer.Tests
@@ -27,6 +31,131 @@ namespace HostCoreServer.Tests
             Assert.Equal(150.0, root.GetValue("Speed").Value);
             Assert.Equal(3.0, root.GetValue("Axes\\Y").Value);
             Assert.Equal("SN-1", root.GetValue("Axes\\..\\Serial").Value);
+        }
+
+        [Fact]
+        public void TypeMismatchRefusesTheCommitAndNamesTheElement()
+        {
+            var root = CreateTree();
+            var working = root.CreateWorkingNode();
+            var speed = (IWorkingValue)working["Speed"];
+
+            speed.Value = "fast";
+
+            Assert.False(working.Commit());
+            Assert.Equal(100.0, root.GetValue("Speed").Value);
+            var failure = Assert.Single(working.LastCheckResult);
+            Assert.Same(speed, failure.Key);
+            Assert.IsType<TypeMismatch>(failure.Value);
+            Assert.Contains("System.String", failure.Value.Text);
+        }
+
+        [Fact]
+        public void RangeRefusalGivesTheRangeMessageElseAnUnspecifiedFailure()
+        {
+            var own = new Message("too fast");
+            var root = new ConsistentNode("Root",
+                new ConsistentValue("Speed", "rpm", 100.0, new MaximumRange(200, own)),
+                new ConsistentValue("Feed", "mm", 1.0, new MaximumRange(5, null)));
+            var working = root.CreateWorkingNode();
+            ((IWorkingValue)working["Speed"]).Value = 250.0;
+            ((IWorkingValue)working["Feed"]).Value = 6.0;
+
+            Assert.Equal(CheckResultCode.Error, working.ForcedCheck());
+
+            Assert.Same(own, working.LastCheckResult.Single(r => r.Key.Name == "Speed").Value);
+            Assert.IsType<UnspecifiedCheckFailure>(working.LastCheckResult.Single(r => r.Key.Name == "Feed").Value);
+            Assert.False(working.Commit());
+        }
+
+        [Fact]
+        public void FailingCallerCheckIsRecordedAndRefusesTheCommit()
+        {
+            var root = CreateTree();
+            root.AddCheck(new NonNegativeCheck(root, new[] { "Speed" }));
+            var working = root.CreateWorkingNode();
+
+            ((IWorkingValue)working["Speed"]).Value = -1.0;
+
+            Assert.Equal(CheckResultCode.Error, working.Check());
+            Assert.Same(working, Assert.Single(working.LastCheckResult).Key);
+            Assert.False(working.Commit());
+            Assert.Equal(100.0, root.GetValue("Speed").Value);
+        }
+
+        [Fact]
+        public void ReadOnlyAndDisabledValuesTakeNoValueAndDisabledChecksOk()
+        {
+            var root = new ConsistentNode("Root",
+                new ConsistentValue("Locked", "", true, true, 1.0, null),
+                new ConsistentValue("Off", "", false, false, 1.0, null),
+                new ConsistentValue("On", "", 1.0, new MaximumRange(5, null)),
+                new ReadOnlyValue("Serial", "", "SN-1"));
+            var working = root.CreateWorkingNode();
+
+            Assert.Throws<InvalidOperationException>(() => ((IWorkingValue)working["Locked"]).Value = 2.0);
+            Assert.Throws<InvalidOperationException>(() => ((IWorkingValue)working["Off"]).Value = 2.0);
+            Assert.Throws<InvalidOperationException>(() => ((IWorkingValue)working["Serial"]).Value = "SN-2");
+
+            var on = (IWorkingValue)working["On"];
+            on.Value = 9.0;
+            on.Enabled = false;
+            Assert.Equal(CheckResultCode.Ok, on.ForcedCheck());
+        }
+
+        [Fact]
+        public void SimpleCommitSkipsTheCheckAndMetaCommitWritesTheMetaData()
+        {
+            var root = CreateTree();
+            var working = root.CreateWorkingNode();
+            var speed = (IWorkingValue)working["Speed"];
+            var range = new MaximumRange(10, null);
+
+            speed.Value = "fast";
+            speed.Unit = "1/s";
+            speed.Range = range;
+            speed.ReadOnly = true;
+            speed.Enabled = false;
+
+            working.SimpleCommit();
+            Assert.Equal("fast", root.GetValue("Speed").Value);
+            Assert.Equal("rpm", root.GetValue("Speed").Unit);
+
+            working.MetaCommit();
+            var consistent = root.GetValue("Speed");
+            Assert.Equal("1/s", consistent.Unit);
+            Assert.Same(range, consistent.Range);
+            Assert.True(consistent.ReadOnly);
+            Assert.False(consistent.Enabled);
+        }
+
+        [Fact]
+        public void SortedNodeKeepsOrderAfterInsertAndRemove()
+        {
+            var axes = new ConsistentSortedNode("Axes", new ConsistentValue("X", 1.0), new ConsistentValue("Y", 2.0));
+
+            axes.Insert(0, new ConsistentValue("A", 0.0));
+            axes.Insert(2, new ConsistentValue("B", 0.5));
+            Assert.Equal(new[] { "A", "X", "B", "Y" }, axes.Names);
+
+            axes.Remove("X");
+            Assert.Equal(new[] { "A", "B", "Y" }, axes.Names);
+            Assert.Equal(new[] { "A", "B", "Y" }, axes.CreateWorkingNode().Names);
+        }
+
+        [Fact]
+        public void CloneIsADeepCopy()
+        {
+            var root = CreateTree();
+
+            var clone = (ConsistentNode)root.Clone();
+            ((ConsistentValue)clone.GetValue("Axes\\X")).ValueDirectAccess = 5.0;
+            clone.GetNode("Axes").Remove("Y");
+
+            Assert.NotSame(root.GetNode("Axes"), clone.GetNode("Axes"));
+            Assert.Equal(1.0, root.GetValue("Axes\\X").Value);
+            Assert.Equal(new[] { "X", "Y" }, root.GetNode("Axes").Names);
+            Assert.Equal("SN-1", clone.GetValue("Serial").Value);
         }
     }
 }
