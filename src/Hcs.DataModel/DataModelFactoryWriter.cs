@@ -330,9 +330,9 @@ namespace torneTec.HostCoreServer
                     Delegate[] invocationList = invoker.GetInvocationList();
                     foreach (EventHandler<ActionEventArgs> target in invocationList)
                     {
-                        if (!invokerMap.ContainsKey((target).ToString()))
+                        if (!invokerMap.ContainsKey(target.Method.DeclaringType + "." + target.Method.Name))
                         {
-                            invokerMap.Add((target).ToString(), target);
+                            invokerMap.Add(target.Method.DeclaringType + "." + target.Method.Name, target);
                         }
                     }
                 }
