@@ -18,7 +18,7 @@ namespace torneTec.HostCoreServer
     /// </remarks>
     [DebuggerDisplay("{Name,nq} = {Value} {Unit,nq}")]
     [Serializable]
-    public sealed class ReadOnlyValue : ConsistentElement, IConsistentValue, IConsistentValueInternal
+    public sealed class ReadOnlyValue : ConsistentElement, IConsistentValue, IConsistentValueInternal, ICoreSerialize
     {
         string unit;
         object value;
