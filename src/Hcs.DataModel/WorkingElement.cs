@@ -122,7 +122,7 @@ namespace torneTec.HostCoreServer
 		/// <summary>
 		/// Clears the failures of the last check.
 		/// </summary>
-		public void ResetLastCheckResult()
+		protected void ResetLastCheckResult()
 		{
 			lastCheckResult = new CheckResultContainer();
 		}
