@@ -84,6 +84,24 @@ namespace HostCoreServer.Tests
         }
 
         [Fact]
+        public void ValuePutRightAfterARefusedCommitIsCommittedAndABadValueAfterACheckIsRefused()
+        {
+            var root = CreateTree();
+            root.AddCheck(new NonNegativeCheck(root, new[] { "Speed" }));
+            var working = root.CreateWorkingNode();
+
+            ((IWorkingValue)working["Speed"]).Value = -1.0;
+            Assert.False(working.Commit());
+            ((IWorkingValue)working["Speed"]).Value = 20.0;
+            Assert.True(working.Commit());
+            Assert.Equal(20.0, root.GetValue("Speed").Value);
+
+            ((IWorkingValue)working["Axes\\Y"]).Value = "wide";
+            Assert.False(working.Commit());
+            Assert.Equal(2.0, root.GetValue("Axes\\Y").Value);
+        }
+
+        [Fact]
         public void ReadOnlyAndDisabledValuesTakeNoValueAndDisabledChecksOk()
         {
             var root = new ConsistentNode("Root",

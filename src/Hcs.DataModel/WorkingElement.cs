@@ -15,6 +15,7 @@ namespace torneTec.HostCoreServer
 		private readonly ConsistentElement consistent;
 		private readonly Dictionary<string, object> tags = new Dictionary<string, object>();
 		private CheckResultContainer lastCheckResult = new CheckResultContainer();
+		private CheckResultCode? lastCheck;
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="WorkingElement"/> class.
@@ -43,9 +44,21 @@ namespace torneTec.HostCoreServer
 		public bool Enabled { get; set; }
 
 		/// <summary>
-		/// Gets the result of the last check, or <see langword="null"/> if a check is due.
+		/// Gets the result of the last check, or <see langword="null"/> if a check is due; a check due here is due at the parent too.
 		/// </summary>
-		public CheckResultCode? LastCheck { get; protected set; }
+		public CheckResultCode? LastCheck
+		{
+			get { return lastCheck; }
+			protected set
+			{
+				lastCheck = value;
+				var parent = Parent as WorkingElement;
+				if (value == null && parent != null)
+				{
+					parent.LastCheck = null;
+				}
+			}
+		}
 
 		/// <summary>
 		/// Gets the failures of the last check.
