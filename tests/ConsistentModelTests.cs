@@ -69,7 +69,7 @@ namespace HostCoreServer.Tests
         }
 
         [Fact]
-        public void FailingCallerCheckIsRecordedAndRefusesTheCommit()
+        public void FailingCallerCheckIsRecordedAndRefusesTheCommitUntilTheValueIsPutRight()
         {
             var root = CreateTree();
             root.AddCheck(new NonNegativeCheck(root, new[] { "Speed" }));
@@ -81,17 +81,7 @@ namespace HostCoreServer.Tests
             Assert.Same(working, Assert.Single(working.LastCheckResult).Key);
             Assert.False(working.Commit());
             Assert.Equal(100.0, root.GetValue("Speed").Value);
-        }
 
-        [Fact]
-        public void ValuePutRightAfterARefusedCommitIsCommittedAndABadValueAfterACheckIsRefused()
-        {
-            var root = CreateTree();
-            root.AddCheck(new NonNegativeCheck(root, new[] { "Speed" }));
-            var working = root.CreateWorkingNode();
-
-            ((IWorkingValue)working["Speed"]).Value = -1.0;
-            Assert.False(working.Commit());
             ((IWorkingValue)working["Speed"]).Value = 20.0;
             Assert.True(working.Commit());
             Assert.Equal(20.0, root.GetValue("Speed").Value);
