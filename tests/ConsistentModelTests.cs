@@ -152,9 +152,42 @@ namespace HostCoreServer.Tests
         }
 
         [Fact]
+        public void SortedNodeReplacesRemovesAndClearsOnlyItsOwnChildren()
+        {
+            var x = new ConsistentValue("X", 1.0);
+            var y = new ConsistentValue("Y", 2.0);
+            var axes = new ConsistentSortedNode("Axes", x, y);
+            var foreignY = new ConsistentValue("Y", 0.0);
+            var other = new ConsistentSortedNode("Other", new ConsistentValue("A", 0.0), foreignY);
+
+            Assert.False(axes.Remove(foreignY));
+            Assert.Same(other, foreignY.Parent);
+            Assert.Equal(new[] { "A", "Y" }, other.Names);
+            Assert.Equal(new[] { "X", "Y" }, axes.Names);
+
+            var z = new ConsistentValue("Z", 3.0);
+            axes[0] = z;
+            Assert.Null(x.Parent);
+            Assert.False(axes.Contains("X"));
+            Assert.Equal(new[] { "Z", "Y" }, axes.Names);
+
+            var newY = new ConsistentValue("Y", 4.0);
+            axes["Y"] = newY;
+            Assert.Null(y.Parent);
+            Assert.Equal(new IConsistentElement[] { z, newY }, axes.ToArray());
+
+            axes.Clear();
+            Assert.Null(z.Parent);
+            other.Add(z);
+            Assert.Equal(new[] { "A", "Y", "Z" }, other.Names);
+        }
+
+        [Fact]
         public void CloneIsADeepCopy()
         {
             var root = CreateTree();
+
+            ((ConsistentValue)root.GetValue("Speed")).Unit = null;
 
             var clone = (ConsistentNode)root.Clone();
             ((ConsistentValue)clone.GetValue("Axes\\X")).ValueDirectAccess = 5.0;
@@ -164,6 +197,7 @@ namespace HostCoreServer.Tests
             Assert.Equal(1.0, root.GetValue("Axes\\X").Value);
             Assert.Equal(new[] { "X", "Y" }, root.GetNode("Axes").Names);
             Assert.Equal("SN-1", clone.GetValue("Serial").Value);
+            Assert.Null(clone.GetValue("Speed").Unit);
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.Serialization;
 using torneTec.HostCoreServer;
 using torneTec.HostCoreServer.DataModel;
 using Xunit;
@@ -35,6 +37,36 @@ namespace HostCoreServer.Tests
             Assert.Equal(new[] { "Y", "X" }, read.GetNode("Axes").Names);
             Assert.Equal(2, read.Version);
             Assert.Equal("m7", read.MigrateId);
+        }
+
+        [Fact]
+        public void Version1ArraysWithAnEmptySlotAreReadBack()
+        {
+            var root = new ConsistentNode("Root", new ConsistentValue("Names", new[] { "a", null }), new ConsistentValue("Mixed", new object[] { 1, null }));
+            var node = new CoreSerializeNodeClass("DataModel");
+            root.Write(node);
+
+            var read = new ConsistentNode("Root", new ConsistentValue("Names", 0));
+            read.Read(node);
+
+            Assert.Equal(new[] { "a", null }, Assert.IsType<string[]>(read.GetValue("Names").Value));
+            Assert.Equal(new object[] { 1, null }, Assert.IsType<object[]>(read.GetValue("Mixed").Value));
+        }
+
+        [Fact]
+        public void SerializableNodeKeepsItsChildren()
+        {
+            var root = new ConsistentNode("Root", new ConsistentValue("Speed", "rpm", 100.0));
+            var settings = new DataContractSerializerSettings { PreserveObjectReferences = true, KnownTypes = new[] { typeof(ConsistentValue) } };
+            var serializer = new DataContractSerializer(typeof(ConsistentNode), settings);
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, root);
+            stream.Position = 0;
+
+            var read = (ConsistentNode)serializer.ReadObject(stream);
+
+            Assert.Equal(100.0, read.GetValue("Speed").Value);
+            Assert.Same(read, read.GetValue("Speed").Parent);
         }
 
         [Fact]

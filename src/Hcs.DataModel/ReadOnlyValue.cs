@@ -224,17 +224,26 @@ namespace torneTec.HostCoreServer
                 if (array != null && array.Length > 0)
                 {
                     //Try to detect/recover type of elements
-                    Type elementType = array.GetValue(0).GetType();
+                    Type elementType = null;
+                    bool hasNull = false;
                     bool common = true;
-                    for (int index = 1; index < array.Length && common; index++)
+                    for (int index = 0; index < array.Length && common; index++)
                     {
-                        Type compareType = array.GetValue(index).GetType();
-                        if (elementType != compareType)
+                        Type compareType = array.GetValue(index)?.GetType();
+                        if (compareType == null)
+                        {
+                            hasNull = true;
+                        }
+                        else if (elementType == null)
+                        {
+                            elementType = compareType;
+                        }
+                        else if (elementType != compareType)
                         {
                             common = false;
                         }
                     }
-                    if (!common)
+                    if (!common || elementType == null || (hasNull && elementType.IsValueType))
                     {
                         //No common element type found. Set element type to object.
                         elementType = typeof(Object);

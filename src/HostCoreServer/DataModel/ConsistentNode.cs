@@ -10,9 +10,9 @@ namespace torneTec.HostCoreServer
     [DebuggerDisplay("{Name,nq} has {Count} children")]
     public class ConsistentNode : ConsistentElement, IConsistentNode, ICollection, ICoreSerialize
     {
-        #region NonSerialized
+        #region Fields
 
-        [NonSerialized, DebuggerBrowsable(DebuggerBrowsableState.RootHidden)]
+        [DebuggerBrowsable(DebuggerBrowsableState.RootHidden)]
         private readonly Dictionary<string, IConsistentElement> collection = new Dictionary<string, IConsistentElement>();
 
         #endregion
@@ -91,6 +91,7 @@ namespace torneTec.HostCoreServer
                 ICollection<IConsistentElement> c = value.Parent as ICollection<IConsistentElement>;
                 if (c != null)
                     c.Remove(value);
+                Remove(name);
 
                 collection[name] = value;
                 value.Parent = this;
@@ -219,6 +220,9 @@ namespace torneTec.HostCoreServer
                 throw new ArgumentNullException("item");
             if (item == this)
                 throw new ArgumentException("item");
+            IConsistentElement existing;
+            if (collection.TryGetValue(item.Name, out existing) && existing != item)
+                throw new ArgumentException("An element with the same name already exists.", "item");
 
             ICollection<IConsistentElement> ic = item.Parent as ICollection<IConsistentElement>;
             if (ic != null)
@@ -233,6 +237,8 @@ namespace torneTec.HostCoreServer
         /// </summary>
         public void Clear()
         {
+            foreach (IConsistentElement child in this)
+                child.Parent = null;
             collection.Clear();
             collection.Add(".", this);
             collection.Add("..", Parent);
@@ -402,6 +408,9 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item", "item is null.");
+            IConsistentElement child;
+            if (!collection.TryGetValue(item.Name, out child) || child != item)
+                return false;
 
             item.Parent = null;
 

@@ -138,6 +138,7 @@ namespace torneTec.HostCoreServer
                 ICollection<IConsistentElement> ic = value.Parent as ICollection<IConsistentElement>;
                 if (ic != null)
                     ic.Remove(value);
+                Remove(name);
 
                 int index = 0;
                 if (Count != 0)
@@ -168,6 +169,8 @@ namespace torneTec.HostCoreServer
                 ICollection<IConsistentElement> collection = value.Parent as ICollection<IConsistentElement>;
                 if (collection != null)
                     collection.Remove(value);
+                if (order.ContainsKey(index))
+                    RemoveAt(index);
 
                 value.Tags[indexTagName] = index;
                 order[index] = value.Name;
@@ -213,6 +216,9 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item");
+            IConsistentElement existing;
+            if (elements.TryGetValue(item.Name, out existing) && existing != item)
+                throw new ArgumentException("An element with the same name already exists.", "item");
 
             ICollection<IConsistentElement> ic = item.Parent as ICollection<IConsistentElement>;
             if (ic != null)
@@ -235,6 +241,11 @@ namespace torneTec.HostCoreServer
         /// </summary>
         public void Clear()
         {
+            foreach (IConsistentElement child in this)
+            {
+                child.Tags.Remove(indexTagName);
+                child.Parent = null;
+            }
             elements.Clear();
             order.Clear();
             elements.Add(".", this);
@@ -427,6 +438,9 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item", "item is null.");
+            IConsistentElement existing;
+            if (elements.TryGetValue(item.Name, out existing) && existing != item)
+                throw new ArgumentException("An element with the same name already exists.", "item");
 
             ICollection<IConsistentElement> collection = item.Parent as ICollection<IConsistentElement>;
             if (collection != null)
@@ -513,6 +527,9 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item", "item is null.");
+            IConsistentElement child;
+            if (!elements.TryGetValue(item.Name, out child) || child != item)
+                return false;
 
             item.Parent = null;
             int tmp = (int)item.Tags[indexTagName];

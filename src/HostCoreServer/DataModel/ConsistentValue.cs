@@ -69,7 +69,7 @@ namespace torneTec.HostCoreServer
             if (source == null)
                 throw new ArgumentNullException("source");
 
-            unit = (string)source.unit.Clone();
+            unit = (string)source.unit?.Clone();
             readOnly = source.readOnly;
 
             ICloneable cloneable = source.value as ICloneable;
@@ -301,8 +301,8 @@ namespace torneTec.HostCoreServer
         /// 
         /// If the value element is an array, the value is casted to an array. If the array is empty, the value is set directly to this element.
         /// If the array has at least one entry, an array is created. The element type of the array is
-        /// set to the type of the first array element if all array elements have the same type; otherwise,
-        /// to object.
+        /// set to the type of the array elements that are not null if they all have the same type (and, where an
+        /// element is null, that type is a reference type); otherwise, to object.
         /// </remarks>
         /// <exception cref="ArgumentNullException"><paramref name="node"/> is a null reference (<c>Nothing</c> in Visual Basic).</exception>
         /// <exception cref="InconsistentDataModelException">Thrown when the <paramref name="node"/>'s name attribute does not match
@@ -320,17 +320,22 @@ namespace torneTec.HostCoreServer
                 
                 if (a != null && a.Length > 0)
                 {
-                    Type valueType = a.GetValue(0).GetType();
+                    Type valueType = null;
+                    bool hasNull = false;
 
                     bool same = true;
-                    for (int i = 1; i < a.Length && same; i++)
+                    for (int i = 0; i < a.Length && same; i++)
                     {
-                        Type otherValueType = a.GetValue(i).GetType();
-                        if (valueType != otherValueType)
+                        Type otherValueType = a.GetValue(i)?.GetType();
+                        if (otherValueType == null)
+                            hasNull = true;
+                        else if (valueType == null)
+                            valueType = otherValueType;
+                        else if (valueType != otherValueType)
                             same = false;
                     }
                     
-                    if (!same)
+                    if (!same || valueType == null || (hasNull && valueType.IsValueType))
                         valueType = typeof(object);
 
                     value = Array.CreateInstance(valueType, a.Length);
