@@ -51,6 +51,26 @@ namespace HostCoreServer.Tests
         }
 
         [Fact]
+        public void ChildAddedAfterACheckIsCheckedBeforeTheCommit()
+        {
+            var root = CreateTree();
+            var working = root.CreateWorkingNode();
+            Assert.Equal(CheckResultCode.Ok, working.Check());
+
+            var feed = new ConsistentValue("Feed", 1.0).CreateWorkingValue();
+            feed.Value = "fast";
+            working.Add(feed);
+            Assert.False(working.Commit());
+
+            working.Remove(feed);
+            Assert.Equal(CheckResultCode.Ok, working.Check());
+            var z = new ConsistentValue("Z", 1.0).CreateWorkingValue();
+            z.Value = "wide";
+            ((IWorkingSortedNode)working["Axes"]).Insert(0, z);
+            Assert.False(working.Commit());
+        }
+
+        [Fact]
         public void RangeRefusalGivesTheRangeMessageElseAnUnspecifiedFailure()
         {
             var own = new Message("too fast");
@@ -175,6 +195,40 @@ namespace HostCoreServer.Tests
             axes["Y"] = newY;
             Assert.Null(y.Parent);
             Assert.Equal(new IConsistentElement[] { z, newY }, axes.ToArray());
+
+            axes.Clear();
+            Assert.Null(z.Parent);
+            other.Add(z);
+            Assert.Equal(new[] { "A", "Y", "Z" }, other.Names);
+        }
+
+        [Fact]
+        public void WorkingSortedNodeReplacesRemovesAndClearsOnlyItsOwnChildren()
+        {
+            var root = CreateTree();
+            var working = root.CreateWorkingNode();
+            var axes = (WorkingSortedNode)working["Axes"];
+            var other = (WorkingSortedNode)new ConsistentSortedNode("Other", new ConsistentValue("A", 0.0), new ConsistentValue("Y", 0.0)).CreateWorking();
+            var x = axes["X"];
+            var y = axes["Y"];
+            var foreignY = other["Y"];
+
+            Assert.Equal(-1, axes.IndexOf(foreignY));
+            Assert.False(axes.Remove(foreignY));
+            Assert.Same(other, foreignY.Parent);
+            Assert.Equal(new[] { "A", "Y" }, other.Names);
+            Assert.Equal(new[] { "X", "Y" }, axes.Names);
+
+            var z = new ConsistentValue("Z", 3.0).CreateWorking();
+            axes[0] = z;
+            Assert.Null(x.Parent);
+            Assert.False(axes.Contains("X"));
+            Assert.Equal(new[] { "Z", "Y" }, axes.Names);
+
+            var newY = new ConsistentValue("Y", 4.0).CreateWorking();
+            axes["Y"] = newY;
+            Assert.Null(y.Parent);
+            Assert.Equal(new[] { z, newY }, axes.ToArray());
 
             axes.Clear();
             Assert.Null(z.Parent);

@@ -67,6 +67,18 @@ namespace HostCoreServer.Tests
 
             Assert.Equal(100.0, read.GetValue("Speed").Value);
             Assert.Same(read, read.GetValue("Speed").Parent);
+
+            var working = (WorkingNode)root.CreateWorking();
+            settings.KnownTypes = new[] { typeof(ConsistentNode), typeof(ConsistentValue), typeof(WorkingValue) };
+            serializer = new DataContractSerializer(typeof(WorkingNode), settings);
+            stream = new MemoryStream();
+            serializer.WriteObject(stream, working);
+            stream.Position = 0;
+
+            var readWorking = (WorkingNode)serializer.ReadObject(stream);
+
+            Assert.Equal(100.0, readWorking.GetValue("Speed").Value);
+            Assert.Same(readWorking, readWorking.GetValue("Speed").Parent);
         }
 
         [Fact]

@@ -12,7 +12,6 @@ namespace torneTec.HostCoreServer
 	[Serializable]
 	public class WorkingNode : WorkingElement, IWorkingNode
 	{
-		[NonSerialized]
 		[DebuggerBrowsable(DebuggerBrowsableState.RootHidden)]
 		private readonly IDictionary<string, IWorkingElement> collection = new Dictionary<string, IWorkingElement>();
 
@@ -78,6 +77,7 @@ namespace torneTec.HostCoreServer
 				{
 					collection.Remove(value);
 				}
+				Remove(name);
 				this.collection[name] = value;
 				value.Parent = this;
 			}
@@ -132,6 +132,12 @@ namespace torneTec.HostCoreServer
 			{
 				throw new ArgumentException("item");
 			}
+			IWorkingElement existing;
+			if (this.collection.TryGetValue(item.Name, out existing) && existing != item)
+			{
+				throw new ArgumentException("An element with the same name already exists.", "item");
+			}
+			base.LastCheck = null;
 			ICollection<IWorkingElement> collection = item.Parent as ICollection<IWorkingElement>;
 			if (collection != null)
 			{
@@ -153,6 +159,10 @@ namespace torneTec.HostCoreServer
 		public void Clear()
 		{
 			base.LastCheck = null;
+			foreach (IWorkingElement item in this)
+			{
+				item.Parent = null;
+			}
 			collection.Clear();
 			collection.Add(".", this);
 			collection.Add("..", Parent);
@@ -173,7 +183,8 @@ namespace torneTec.HostCoreServer
 
 		public bool Contains(IWorkingElement item)
 		{
-			return collection.Values.Contains(item);
+			IWorkingElement found;
+			return item != null && collection.TryGetValue(item.Name, out found) && found == item;
 		}
 
 		public bool Contains(string name)
@@ -253,11 +264,20 @@ namespace torneTec.HostCoreServer
 		public bool Remove(string name)
 		{
 			base.LastCheck = null;
+			IWorkingElement item;
+			if (collection.TryGetValue(name, out item))
+			{
+				item.Parent = null;
+			}
 			return collection.Remove(name);
 		}
 
 		public bool Remove(IWorkingElement item)
 		{
+			if (!Contains(item))
+			{
+				return false;
+			}
 			base.LastCheck = null;
 			item.Parent = null;
 			return collection.Remove(item.Name);

@@ -270,7 +270,8 @@ namespace torneTec.HostCoreServer
         /// <returns><c>true</c> if <paramref name="item"/> is found in this <see cref="ConsistentNode"/>; otherwise, <c>false</c>.</returns>
         public bool Contains(IConsistentElement item)
         {
-            return collection.ContainsValue(item);
+            IConsistentElement found;
+            return item != null && collection.TryGetValue(item.Name, out found) && found == item;
         }
 
         /// <summary>

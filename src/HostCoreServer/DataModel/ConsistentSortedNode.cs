@@ -280,7 +280,8 @@ namespace torneTec.HostCoreServer
         /// <returns><c>true</c> if <paramref name="item"/> is found in the <see cref="ConsistentSortedNode"/>; otherwise, <c>false</c>.</returns>
         public bool Contains(IConsistentElement item)
         {
-            return elements.ContainsValue(item);
+            IConsistentElement found;
+            return item != null && elements.TryGetValue(item.Name, out found) && found == item;
         }
 
         /// <summary>
@@ -422,7 +423,7 @@ namespace torneTec.HostCoreServer
         /// <returns>The index of <paramref name="item"/> if it's found; otherwise, it returns -1.</returns>
         public int IndexOf(IConsistentElement item)
         {
-            if (item == null)
+            if (!Contains(item))
                 return -1;
             else
                 return (int)item.Tags[indexTagName];

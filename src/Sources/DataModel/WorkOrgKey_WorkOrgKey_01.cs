@@ -68,6 +68,11 @@ namespace torneTec.HostCoreServer
 					collection.Remove(value);
 				}
 
+				if (order.ContainsKey(index))
+				{
+					RemoveAt(index);
+				}
+
 				value.Tags[indexTagName] = index;
 				order[index] = value.Name;
 				elements[value.Name] = value;
@@ -109,6 +114,8 @@ namespace torneTec.HostCoreServer
 				{
 					collection.Remove(value);
 				}
+
+				Remove(name);
 
 				var index = 0;
 				if (Count != 0)
@@ -159,6 +166,13 @@ namespace torneTec.HostCoreServer
 				throw new ArgumentNullException("item");
 			}
 
+			IWorkingElement existing;
+			if (elements.TryGetValue(item.Name, out existing) && existing != item)
+			{
+				throw new ArgumentException("An element with the same name already exists.", "item");
+			}
+
+			LastCheck = null;
 			var collection = item.Parent as ICollection<IWorkingElement>;
 			if (collection != null)
 			{
@@ -200,6 +214,12 @@ namespace torneTec.HostCoreServer
 		/// </summary>
 		public void Clear()
 		{
+			foreach (var element in this)
+			{
+				element.Tags.Remove(indexTagName);
+				element.Parent = null;
+			}
+
 			elements.Clear();
 			order.Clear();
 
@@ -249,7 +269,8 @@ namespace torneTec.HostCoreServer
 		/// </returns>
 		public bool Contains(IWorkingElement item)
 		{
-			return elements.ContainsValue(item);
+			IWorkingElement found;
+			return item != null && elements.TryGetValue(item.Name, out found) && found == item;
 		}
 
 		/// <summary>
@@ -386,7 +407,7 @@ namespace torneTec.HostCoreServer
 		/// </returns>
 		public int IndexOf(IWorkingElement item)
 		{
-			if (item == null)
+			if (!Contains(item))
 			{
 				return -1;
 			}
@@ -406,6 +427,13 @@ namespace torneTec.HostCoreServer
 				throw new ArgumentNullException("item", "item is null.");
 			}
 
+			IWorkingElement existing;
+			if (elements.TryGetValue(item.Name, out existing) && existing != item)
+			{
+				throw new ArgumentException("An element with the same name already exists.", "item");
+			}
+
+			LastCheck = null;
 			var collection = item.Parent as ICollection<IWorkingElement>;
 			if (collection != null)
 			{
@@ -511,6 +539,11 @@ namespace torneTec.HostCoreServer
 			if (item == null)
 			{
 				throw new ArgumentNullException("item", "item is null.");
+			}
+
+			if (!Contains(item))
+			{
+				return false;
 			}
 
 			item.Parent = null;
