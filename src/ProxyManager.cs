@@ -83,7 +83,7 @@ namespace torneTec.HostCoreServer.DataModel
         public void Close()
         {
             this.Close(root);
-            root.ConsistentElement.Root.Tags.Remove(ProxyRootTagName);
+            root.ConsistentElement.Root.Tags.Remove(new KeyValuePair<string, object>(ProxyRootTagName, this));
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace torneTec.HostCoreServer.DataModel
                     Close(child);
                 }
             }
-            root.ConsistentElement.Tags.Remove(ProxyRootTagName);
+            root.ConsistentElement.Tags.Remove(new KeyValuePair<string, object>(ProxyRootTagName, this));
         }
 
         private IWorkingElement GetWElement(string path)
@@ -283,7 +283,7 @@ namespace torneTec.HostCoreServer.DataModel
                 }
             }
 
-            foreach (string workName in workingNames)
+            foreach (string workName in node.Names)
             {
                 // add consistent elements which are missing in our model
                 int index = Array.BinarySearch(consNames, workName);

@@ -25,6 +25,7 @@ namespace HostCoreServer.Tests
                 proxy.ConsistentUpdated += (sender, args) => updated = true;
                 var feed = (IWorkingValue)proxy.Add("Root", new ConsistentValue("Feed", 5.0));
                 proxy.Insert("Root\\Axes", 1, new ConsistentValue("Z", 3.0));
+                proxy.Insert("Root\\Axes", 2, new ConsistentValue("A", 4.0));
                 proxy.Remove("Root\\Old");
                 feed.Value = 6.0;
                 ((IWorkingValue)((IWorkingNode)proxy.CreateWorking())["Speed"]).Value = 150.0;
@@ -40,7 +41,7 @@ namespace HostCoreServer.Tests
             Assert.False(root.Contains("Old"));
             Assert.Equal(6.0, root.GetValue("Feed").Value);
             Assert.Equal(150.0, root.GetValue("Speed").Value);
-            Assert.Equal(new[] { "X", "Z", "Y" }, root.GetNode("Axes").Names);
+            Assert.Equal(new[] { "X", "Z", "A", "Y" }, root.GetNode("Axes").Names);
         }
 
         [Fact]
