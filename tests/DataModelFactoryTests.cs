@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using torneTec.HostCoreServer;
 using Xunit;
 
@@ -90,11 +91,19 @@ namespace HostCoreServer.Tests
         [InlineData("<Model />", "The root element is not DataModel")]
         [InlineData("<DataModel><TypeMap><Type name=\"Node\">torneTec.HostCoreServer.ConsistentNode, HostCoreServer</Type></TypeMap>"
             + "<Elements><Node name=\"Root\">\n<Bogus /></Node></Elements></DataModel>", "Unknown element 'Bogus'")]
+        [InlineData("<DataModel><TypeMap><Type name=\"Value\">torneTec.HostCoreServer.ConsistentValue, HostCoreServer</Type></TypeMap>"
+            + "<Elements><Value name=\"Speed\" Unit=\"\" Enabled=\"True\" ReadOnly=\"False\" Value=\"System.Double, System.Private.CoreLib:1\" Range=\"\">\n"
+            + "<Value name=\"X\" Unit=\"\" Enabled=\"True\" ReadOnly=\"False\" Value=\"System.Double, System.Private.CoreLib:2\" Range=\"\" /></Value></Elements></DataModel>", "Unknown element 'Value'")]
+        [InlineData("<DataModel><TypeMap><Type name=\"Value\">torneTec.HostCoreServer.ConsistentValue, HostCoreServer</Type></TypeMap>"
+            + "<Elements><Value name=\"Speed\" Unit=\"\" Enabled=\"True\" ReadOnly=\"False\" Value=\"System.Double, System.Private.CoreLib:1\" "
+            + "Range=\"HostCoreServer.Tests.WholeMaximumRange, HostCoreServer.Tests:five\" /></Elements></DataModel>", "'five'")]
         public void BadFileFailsNamingFileAndLine(string xml, string text)
         {
             File.WriteAllText(path, xml);
 
-            var error = Assert.Throws<DataModelFactoryException>(() => new DataModelFactory().LoadDataModel(path));
+            var load = Task.Run(() => new DataModelFactory().LoadDataModel(path));
+            Assert.True(Task.WaitAny(new Task[] { load }, TimeSpan.FromSeconds(30)) == 0, "the load does not end");
+            var error = Assert.IsType<DataModelFactoryException>(load.Exception?.InnerException);
 
             Assert.Contains(text, error.Message);
             Assert.StartsWith(path + "(" + (xml.Contains('\n') ? 2 : 1) + ")", error.Message);

@@ -49,6 +49,28 @@ namespace HostCoreServer.Tests
         }
     }
 
+    /// <summary>A caller's range that a data model file names: values up to a whole maximum.</summary>
+    public class WholeMaximumRange : IRange
+    {
+        private readonly int maximum;
+
+        [DataModelFactoryConstructor]
+        public WholeMaximumRange(int maximum)
+        {
+            this.maximum = maximum;
+        }
+
+        public Message LastCheckMessage
+        {
+            get { return null; }
+        }
+
+        public bool Check(IWorkingValue value)
+        {
+            return (double)value.Value <= maximum;
+        }
+    }
+
     /// <summary>Static actions, as the data model factory saves them, recording what they received.</summary>
     public static class RecordingActions
     {

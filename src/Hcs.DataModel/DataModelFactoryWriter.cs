@@ -224,7 +224,7 @@ namespace torneTec.HostCoreServer
             {
                 while (true)
                 {
-                    builder.Append(enu.Current.ToString());
+                    builder.Append(enu.Current);
                     if (!enu.MoveNext())
                     {
                         break;
@@ -259,7 +259,7 @@ namespace torneTec.HostCoreServer
                 }
                 else
                 {
-                    builder.Append(constructorProperties[i].Value.ToString());
+                    builder.Append(constructorProperties[i].Value);
                 }
                 if (i < constructorProperties.Length - 1)
                 {

@@ -160,7 +160,7 @@ namespace torneTec.HostCoreServer
                 INamedElementCollection<IConsistentElement> collection = element as INamedElementCollection<IConsistentElement>;
                 do
                 {
-                    if (typeMap.ContainsKey(reader.Name))
+                    if (typeMap.ContainsKey(reader.Name) && (collection != null || reader.NodeType == XmlNodeType.EndElement))
                     {
                         if (collection != null)
                         {
@@ -448,7 +448,7 @@ namespace torneTec.HostCoreServer
                         }
                         else if (p.ParameterType.IsArray)
                         {
-                            parameters[index] = CreateArray(pi[0].ParameterType, arguments);
+                            parameters[index] = CreateArray(p.ParameterType, arguments);
                         }
                         else if (p.ParameterType.GetInterface("IConvertible") != null)
                         {
@@ -472,6 +472,10 @@ namespace torneTec.HostCoreServer
                                     {
                                         throw ex;
                                     }
+                                }
+                                else
+                                {
+                                    throw;
                                 }
                             }
                         }
@@ -529,8 +533,8 @@ namespace torneTec.HostCoreServer
 
         private void CheckPublicKey(Type type)
         {
-            byte[] toCheck = type.Assembly.GetName().GetPublicKeyToken();
-            if (!(CompareKeys(toCheck, dsKey) || CompareKeys(toCheck, msKey)))
+            byte[] toCheck = type?.Assembly.GetName().GetPublicKeyToken();
+            if (type != null && !(CompareKeys(toCheck, dsKey) || CompareKeys(toCheck, msKey)))
             {
                 throw new DataModelFactoryException(DataModelMessageHandler.Submit(
                     new DMFactoryCannotLoadType(filename, -1, type.AssemblyQualifiedName)), filename, -1);
