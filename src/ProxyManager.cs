@@ -347,7 +347,11 @@ namespace torneTec.HostCoreServer.DataModel
 
 		internal static IElementDiff<Element> CompareValue<Element>(Element first, Element second, object oldValue, object newValue)
 		{
-			if (oldValue.GetType() == typeof(double) && newValue.GetType() == typeof(double))
+			if (oldValue == null || newValue == null)
+			{
+				return oldValue == newValue ? null : new ElementDiff<Element>(first, second, DifferenceKind.Different);
+			}
+			else if (oldValue.GetType() == typeof(double) && newValue.GetType() == typeof(double))
 			{
 				if (Compare((double)oldValue, (double)newValue))
 				{

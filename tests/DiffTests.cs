@@ -37,7 +37,7 @@ namespace HostCoreServer.Tests
         }
 
         [Fact]
-        public void NaNAndInfinitiesEqualThemselvesAndListsCompareItemByItem()
+        public void NaNInfinitiesAndNullsEqualThemselvesAndListsCompareItemByItem()
         {
             var first = new ConsistentNode("Root", new ConsistentValue("NaN", double.NaN), new ConsistentValue("Inf", double.PositiveInfinity));
             var second = new ConsistentNode("Root", new ConsistentValue("NaN", double.NaN), new ConsistentValue("Inf", double.PositiveInfinity));
@@ -46,6 +46,10 @@ namespace HostCoreServer.Tests
             var list = new ConsistentValue("X", new[] { 1.0, 2.0 });
             Assert.Null(list.GetElementDiffTo(new ConsistentValue("X", new[] { 1.0, 2.0 })));
             Assert.Equal(DifferenceKind.Different, list.GetElementDiffTo(new ConsistentValue("X", new[] { 1.0, 3.0 })).Difference);
+
+            var names = new ConsistentValue("Names", new[] { "a", null });
+            Assert.Null(names.GetElementDiffTo(new ConsistentValue("Names", new[] { "a", null })));
+            Assert.Equal(DifferenceKind.Different, names.GetElementDiffTo(new ConsistentValue("Names", new[] { "a", "b" })).Difference);
         }
 
         [Fact]
