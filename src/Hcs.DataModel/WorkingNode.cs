@@ -132,8 +132,7 @@ namespace torneTec.HostCoreServer
 			{
 				throw new ArgumentException("item");
 			}
-			IWorkingElement existing;
-			if (this.collection.TryGetValue(item.Name, out existing) && existing != item)
+			if (Contains(item.Name) && !Contains(item))
 			{
 				throw new ArgumentException("An element with the same name already exists.", "item");
 			}

@@ -220,8 +220,7 @@ namespace torneTec.HostCoreServer
                 throw new ArgumentNullException("item");
             if (item == this)
                 throw new ArgumentException("item");
-            IConsistentElement existing;
-            if (collection.TryGetValue(item.Name, out existing) && existing != item)
+            if (Contains(item.Name) && !Contains(item))
                 throw new ArgumentException("An element with the same name already exists.", "item");
 
             ICollection<IConsistentElement> ic = item.Parent as ICollection<IConsistentElement>;
@@ -409,8 +408,7 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item", "item is null.");
-            IConsistentElement child;
-            if (!collection.TryGetValue(item.Name, out child) || child != item)
+            if (!Contains(item))
                 return false;
 
             item.Parent = null;

@@ -216,8 +216,7 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item");
-            IConsistentElement existing;
-            if (elements.TryGetValue(item.Name, out existing) && existing != item)
+            if (Contains(item.Name) && !Contains(item))
                 throw new ArgumentException("An element with the same name already exists.", "item");
 
             ICollection<IConsistentElement> ic = item.Parent as ICollection<IConsistentElement>;
@@ -439,8 +438,7 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item", "item is null.");
-            IConsistentElement existing;
-            if (elements.TryGetValue(item.Name, out existing) && existing != item)
+            if (Contains(item.Name) && !Contains(item))
                 throw new ArgumentException("An element with the same name already exists.", "item");
 
             ICollection<IConsistentElement> collection = item.Parent as ICollection<IConsistentElement>;
@@ -528,8 +526,7 @@ namespace torneTec.HostCoreServer
         {
             if (item == null)
                 throw new ArgumentNullException("item", "item is null.");
-            IConsistentElement child;
-            if (!elements.TryGetValue(item.Name, out child) || child != item)
+            if (!Contains(item))
                 return false;
 
             item.Parent = null;

@@ -166,8 +166,7 @@ namespace torneTec.HostCoreServer
 				throw new ArgumentNullException("item");
 			}
 
-			IWorkingElement existing;
-			if (elements.TryGetValue(item.Name, out existing) && existing != item)
+			if (Contains(item.Name) && !Contains(item))
 			{
 				throw new ArgumentException("An element with the same name already exists.", "item");
 			}
@@ -427,8 +426,7 @@ namespace torneTec.HostCoreServer
 				throw new ArgumentNullException("item", "item is null.");
 			}
 
-			IWorkingElement existing;
-			if (elements.TryGetValue(item.Name, out existing) && existing != item)
+			if (Contains(item.Name) && !Contains(item))
 			{
 				throw new ArgumentException("An element with the same name already exists.", "item");
 			}
