@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using torneTec.HostCoreServer.DataModel;
 using torneTec.HostCoreServer.DataModelActions;
-using torneTec.HostCoreServer.ListOperations;
 
 namespace torneTec.HostCoreServer
 {
@@ -353,7 +352,7 @@ namespace torneTec.HostCoreServer
 			return this.GetEnumerator();
 		}
 
-		private CheckResultCode InternalCheck(ListOperations.Func<IWorkingElement, CheckResultCode> check)
+		private CheckResultCode InternalCheck(Func<IWorkingElement, CheckResultCode> check)
 		{
 			ResetLastCheckResult();
 			CheckResultCode checkResultCode = CheckResultCode.Success;
@@ -372,7 +371,7 @@ namespace torneTec.HostCoreServer
 			return checkResultCode;
 		}
 
-		private void InternalCommit(ListOperations.Action<IWorkingElement> commit)
+		private void InternalCommit(Action<IWorkingElement> commit)
 		{
 			foreach (IWorkingElement item in this)
 			{

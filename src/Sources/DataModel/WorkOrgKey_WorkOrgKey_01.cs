@@ -654,7 +654,7 @@ namespace torneTec.HostCoreServer
 			return GetEnumerator();
 		}
 
-		private CheckResultCode InternalCheck(ListOperations.Func<IWorkingElement, CheckResultCode> check)
+		private CheckResultCode InternalCheck(Func<IWorkingElement, CheckResultCode> check)
 		{
 			ResetLastCheckResult();
 			var result = base.Check();
@@ -678,7 +678,7 @@ namespace torneTec.HostCoreServer
 			return result;
 		}
 
-		private void InternalCommit(ListOperations.Action<IWorkingElement> commit)
+		private void InternalCommit(Action<IWorkingElement> commit)
 		{
 			foreach (var element in this)
 			{
