@@ -7,12 +7,9 @@ namespace torneTec.HostCoreServer.DataModelActions
     /// </summary>
     public enum ActionTarget
     {
-        CreateTarget,
-        ValueCreated = CreateTarget,
-        SetValueTarget,
-        ValueSet = SetValueTarget,
-        Commit,
-        Committed = Commit,
+        ValueCreated,
+        ValueSet,
+        Committed,
         ValueRead,
         ValueChanged,
         ValueChecked,

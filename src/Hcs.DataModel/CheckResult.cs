@@ -12,9 +12,7 @@ namespace torneTec.HostCoreServer
     public enum CheckResultCode
     {
         Ok = 0,
-        Success = Ok,
         Error = 1,
-        AnyError = Error,
     }
 
     /// <summary>
@@ -23,12 +21,10 @@ namespace torneTec.HostCoreServer
     public enum CheckMode
     {
         /// <summary>Only when it changed since the last check.</summary>
-        OnDemand,
-        CheckIfNecessary = OnDemand,
+        CheckIfNecessary,
 
         /// <summary>On every check.</summary>
-        WhenElementsChanged,
-        ForceCheck = WhenElementsChanged,
+        ForceCheck,
     }
 
     /// <summary>

@@ -24,8 +24,6 @@ namespace torneTec.HostCoreServer
 
         /// <summary>One element is a node, the other a value.</summary>
         AnotherKind,
-        Changed = AnotherKind,
-        TypeDiffers = AnotherKind,
 
         /// <summary>The element is only in the second node.</summary>
         New,

@@ -25,7 +25,7 @@ namespace torneTec.HostCoreServer
 		{
 			this.consistent = consistent;
 			Enabled = consistent.Enabled;
-			CheckMode = CheckMode.OnDemand;
+			CheckMode = CheckMode.CheckIfNecessary;
 		}
 
 		/// <summary>

@@ -147,7 +147,7 @@ namespace torneTec.HostCoreServer
 
 		public override CheckResultCode Check()
 		{
-			if ((!base.LastCheck.HasValue && base.CheckMode == CheckMode.OnDemand) || base.CheckMode == CheckMode.WhenElementsChanged)
+			if ((!base.LastCheck.HasValue && base.CheckMode == CheckMode.CheckIfNecessary) || base.CheckMode == CheckMode.ForceCheck)
 			{
 				return InternalCheck((IWorkingElement element) => element.Check());
 			}
@@ -355,11 +355,11 @@ namespace torneTec.HostCoreServer
 		private CheckResultCode InternalCheck(Func<IWorkingElement, CheckResultCode> check)
 		{
 			ResetLastCheckResult();
-			CheckResultCode checkResultCode = CheckResultCode.Success;
+			CheckResultCode checkResultCode = CheckResultCode.Ok;
 			foreach (IWorkingElement item in this)
 			{
 				CheckResultCode checkResultCode2 = check(item);
-				if (checkResultCode2 != CheckResultCode.Success)
+				if (checkResultCode2 != CheckResultCode.Ok)
 				{
 					((CheckResultContainer)base.LastCheckResult).AddResults((CheckResultContainer)item.LastCheckResult);
 				}

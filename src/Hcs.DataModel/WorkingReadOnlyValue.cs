@@ -83,9 +83,9 @@ namespace torneTec.HostCoreServer
         {
             if (IsActionAttached(ActionTarget.ValueChecked))
             {
-                FireAction(this, new ValueCheckedActionEventArgs(CheckResultCode.Success));
+                FireAction(this, new ValueCheckedActionEventArgs(CheckResultCode.Ok));
             }
-            return CheckResultCode.Success;
+            return CheckResultCode.Ok;
         }
 
         public override bool Commit()

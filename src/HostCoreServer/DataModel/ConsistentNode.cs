@@ -302,9 +302,9 @@ namespace torneTec.HostCoreServer
                     wNode.Add(wChild);
             }
 
-            if (IsActionAttached(DataModelActions.ActionTarget.CreateTarget))
+            if (IsActionAttached(DataModelActions.ActionTarget.ValueCreated))
             {
-                FireAction(wNode, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.CreateTarget));
+                FireAction(wNode, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.ValueCreated));
             }
 
             return wNode;
@@ -329,7 +329,7 @@ namespace torneTec.HostCoreServer
             if (element is IConsistentNode)
                 return DataModel.Utility.CompareNode<IConsistentElement, DataModel.ConsistentUnifier>(this, element);
 
-            return new ElementDiff<IConsistentElement>(this, element, DifferenceKind.Changed);
+            return new ElementDiff<IConsistentElement>(this, element, DifferenceKind.AnotherKind);
         }
 
         /// <summary>

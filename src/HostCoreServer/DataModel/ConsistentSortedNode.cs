@@ -325,9 +325,9 @@ namespace torneTec.HostCoreServer
                     sNode.Insert(IndexOf(child), wChild);
             }
 
-            if (IsActionAttached(DataModelActions.ActionTarget.CreateTarget))
+            if (IsActionAttached(DataModelActions.ActionTarget.ValueCreated))
             {
-                FireAction(sNode, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.CreateTarget));
+                FireAction(sNode, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.ValueCreated));
             }
             return sNode;
         }
@@ -342,7 +342,7 @@ namespace torneTec.HostCoreServer
             if (element is IConsistentNode)
                 return DataModel.Utility.CompareNode<IConsistentElement, DataModel.ConsistentUnifier>(this, element);
 
-            return new ElementDiff<IConsistentElement>(this, element, DifferenceKind.Changed);
+            return new ElementDiff<IConsistentElement>(this, element, DifferenceKind.AnotherKind);
         }
         
         /// <summary>

@@ -220,9 +220,9 @@ namespace torneTec.HostCoreServer
         {
             IWorkingElement wNode = new WorkingValue(this);
 
-            if (IsActionAttached(DataModelActions.ActionTarget.CreateTarget))
+            if (IsActionAttached(DataModelActions.ActionTarget.ValueCreated))
             {
-                FireAction(wNode, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.CreateTarget));
+                FireAction(wNode, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.ValueCreated));
             }
 
             return wNode;
@@ -247,7 +247,7 @@ namespace torneTec.HostCoreServer
             if (element is IConsistentValue)
                 return DataModel.Utility.CompareValue<IConsistentElement, DataModel.ConsistentUnifier>(this, element);
 
-            return new ElementDiff<IConsistentElement>(this, element, DifferenceKind.Changed);
+            return new ElementDiff<IConsistentElement>(this, element, DifferenceKind.AnotherKind);
         }
 
         /// <summary>
@@ -365,7 +365,7 @@ namespace torneTec.HostCoreServer
             object v = this.value;
             this.value = value;
 
-            if (IsActionAttached(DataModelActions.ActionTarget.SetValueTarget))
+            if (IsActionAttached(DataModelActions.ActionTarget.ValueSet))
             {
                 FireAction(this, new DataModelActions.ValueSetActionEventArgs(v, value));
             }

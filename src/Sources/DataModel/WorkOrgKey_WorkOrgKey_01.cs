@@ -236,7 +236,7 @@ namespace torneTec.HostCoreServer
 		/// </returns>
 		public override bool Commit()
 		{
-			if ((Check() & CheckResultCode.AnyError) != CheckResultCode.AnyError)
+			if ((Check() & CheckResultCode.Error) != CheckResultCode.Error)
 			{
 				InternalCommit(element => element.Commit());
 
@@ -326,7 +326,7 @@ namespace torneTec.HostCoreServer
 				return Utility.CompareNode<IWorkingElement, WorkingUnifier>(this, element);
 			}
 
-			return new ElementDiff<IWorkingElement>(this, element, DifferenceKind.TypeDiffers);
+			return new ElementDiff<IWorkingElement>(this, element, DifferenceKind.AnotherKind);
 		}
 
 		/// <summary>
@@ -685,7 +685,7 @@ namespace torneTec.HostCoreServer
 				commit(element);
 			}
 
-			FireAction(this, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.Commit));
+			FireAction(this, new DataModelActions.ActionEventArgs(DataModelActions.ActionTarget.Committed));
 		}
 	}
 }

@@ -171,7 +171,7 @@ namespace torneTec.HostCoreServer
 		/// </returns>
 		public override bool Commit()
 		{
-			if ((Check() & CheckResultCode.AnyError) != CheckResultCode.AnyError)
+			if ((Check() & CheckResultCode.Error) != CheckResultCode.Error)
 			{
 				InternalCommit();
 
@@ -264,7 +264,7 @@ namespace torneTec.HostCoreServer
 				return Utility.CompareValue<IWorkingElement, WorkingUnifier>(this, element);
 			}
 
-			return new ElementDiff<IWorkingElement>(this, element, DifferenceKind.TypeDiffers);
+			return new ElementDiff<IWorkingElement>(this, element, DifferenceKind.AnotherKind);
 		}
 
 		/// <summary>
@@ -302,7 +302,7 @@ namespace torneTec.HostCoreServer
 		{
 			Consistent.ValueDirectAccess = value;
 
-			FireAction(this, new ActionEventArgs(ActionTarget.Commit));
+			FireAction(this, new ActionEventArgs(ActionTarget.Committed));
 		}
 
 		void IWorkingValueInternal.SetValue(object value)
