@@ -322,7 +322,7 @@ namespace torneTec.HostCoreServer.DataModel
 			}
             if (consValue.Unit != value.Unit)
             {
-                consValue.Unit = (string)value.Unit;
+                consValue.Unit = value.Unit;
             }
             if (!Equals(consValue.Range, value.Range))
 			{

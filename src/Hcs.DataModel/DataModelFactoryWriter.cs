@@ -206,7 +206,7 @@ namespace torneTec.HostCoreServer
 
         private static string GetCollection(Property property)
         {
-            Type type2 = (Type)property.Type;
+            Type type2 = property.Type;
             IEnumerable enumerable = (IEnumerable)property.Value;
             Type type = property.Value.GetType();
             string typePrefix;
@@ -272,7 +272,7 @@ namespace torneTec.HostCoreServer
         private static string GetEnumerableValue(IEnumerable value)
         {
 			StringBuilder stringBuilder = new StringBuilder();
-			IEnumerator enumerator = (((IEnumerable)value).GetEnumerator());
+			IEnumerator enumerator = value.GetEnumerator();
 			if (enumerator.MoveNext())
 			{
 				while (true)
@@ -339,7 +339,7 @@ namespace torneTec.HostCoreServer
                 foreach (EventHandler<ActionEventArgs> invoker in invokerMap.Values)
                 {
                     writer.WriteStartElement("Action");
-                    writer.WriteAttributeString("targetmethod", GetTypePrefix(((Delegate)invoker).Method.DeclaringType, true) + ((Delegate)invoker).Method.Name);
+                    writer.WriteAttributeString("targetmethod", GetTypePrefix(invoker.Method.DeclaringType, true) + invoker.Method.Name);
                     writer.WriteEndElement();
                 }
                 writer.WriteEndElement();

@@ -26,7 +26,7 @@ namespace torneTec.HostCoreServer
 		{
 			get
 			{
-				return ((ICollection<KeyValuePair<string, IWorkingElement>>)collection).IsReadOnly;
+				return collection.IsReadOnly;
 			}
 		}
 
@@ -361,7 +361,7 @@ namespace torneTec.HostCoreServer
 				CheckResultCode checkResultCode2 = check(item);
 				if (checkResultCode2 != CheckResultCode.Ok)
 				{
-					((CheckResultContainer)base.LastCheckResult).AddResults((CheckResultContainer)item.LastCheckResult);
+					base.LastCheckResult.AddResults(item.LastCheckResult);
 				}
 				checkResultCode |= checkResultCode2;
 			}

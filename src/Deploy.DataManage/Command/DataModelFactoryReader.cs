@@ -166,7 +166,7 @@ namespace torneTec.HostCoreServer
                         {
                             if (reader.NodeType != XmlNodeType.EndElement && reader.Depth > curDepth)
                             {
-                                ((ICollection<IConsistentElement>)collection).Add(CreateElement(reader));
+                                collection.Add(CreateElement(reader));
                             }
                         }
                     }

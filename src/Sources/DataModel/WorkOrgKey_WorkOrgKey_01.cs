@@ -664,7 +664,7 @@ namespace torneTec.HostCoreServer
 				var subResult = check(element);
 				if (subResult != CheckResultCode.Ok)
 				{
-					((CheckResultContainer)LastCheckResult).AddResults((CheckResultContainer)element.LastCheckResult);
+					LastCheckResult.AddResults(element.LastCheckResult);
 				}
 				if (subResult > result)
 				{

@@ -200,7 +200,7 @@ namespace torneTec.HostCoreServer
 
 				if (!checkType)
 				{
-					((CheckResultContainer)LastCheckResult).AddResult(
+					LastCheckResult.AddResult(
 					  this,
 					  DataModelMessageHandler.Submit(
 						new TypeMismatch(
@@ -221,11 +221,11 @@ namespace torneTec.HostCoreServer
 					{
 						if (Range.LastCheckMessage != null)
 						{
-							((CheckResultContainer)LastCheckResult).AddResult(this, Range.LastCheckMessage);
+							LastCheckResult.AddResult(this, Range.LastCheckMessage);
 						}
 						else
 						{
-							((CheckResultContainer)LastCheckResult).AddResult(
+							LastCheckResult.AddResult(
 							  this,
 							  DataModelMessageHandler.Submit(
 								new UnspecifiedCheckFailure(
