@@ -514,10 +514,10 @@ namespace torneTec.HostCoreServer.DataModel
 		/// </summary>
 		internal static string CreateClassId(Type type)
 		{
-			Regex regex1 = new Regex("Version=[0-9]+\\.[0-9]+\\.[0-9]+\\.[0-9]+\\, ");
-			Regex regex2 = new Regex(", PublicKeyToken=[a-zA-Z0-9]+");
-			string assemblyString = regex1.Replace(type.AssemblyQualifiedName, "");
-			assemblyString = regex2.Replace(assemblyString, "");
+			Regex versionExpression = new Regex("Version=[0-9]+\\.[0-9]+\\.[0-9]+\\.[0-9]+\\, ");
+			Regex publicKeyTokenExpression = new Regex(", PublicKeyToken=[a-zA-Z0-9]+");
+			string assemblyString = versionExpression.Replace(type.AssemblyQualifiedName, "");
+			assemblyString = publicKeyTokenExpression.Replace(assemblyString, "");
 			return assemblyString;
 		}
 	}

@@ -108,8 +108,8 @@ namespace torneTec.HostCoreServer
             string typeName;
             if (type.IsGenericType)
             {
-                string tmpString = type.Name;
-                var builder = new StringBuilder(tmpString.Remove(tmpString.IndexOf('`')));
+                string genericName = type.Name;
+                var builder = new StringBuilder(genericName.Remove(genericName.IndexOf('`')));
                 foreach (Type itemType in type.GetGenericArguments())
                 {
                     builder.Append('_');
@@ -147,11 +147,11 @@ namespace torneTec.HostCoreServer
         private void WriteTypeMap(XmlWriter writer)
         {
             writer.WriteStartElement("TypeMap");
-            foreach (KeyValuePair<Type, string> seTypePair in elementMap)
+            foreach (KeyValuePair<Type, string> typeEntry in elementMap)
             {
                 writer.WriteStartElement("Type");
-                writer.WriteAttributeString("name", seTypePair.Value);
-                writer.WriteString(GetTypePrefix(seTypePair.Key, false));
+                writer.WriteAttributeString("name", typeEntry.Value);
+                writer.WriteString(GetTypePrefix(typeEntry.Key, false));
                 writer.WriteEndElement();
             }
             writer.WriteEndElement();
@@ -206,11 +206,11 @@ namespace torneTec.HostCoreServer
 
         private static string GetCollection(Property property)
         {
-            Type type2 = property.Type;
+            Type parameterType = property.Type;
             IEnumerable enumerable = (IEnumerable)property.Value;
             Type type = property.Value.GetType();
             string typePrefix;
-            if (!type2.Equals(type))
+            if (!parameterType.Equals(type))
             {
                 typePrefix = GetTypePrefix(type, true);
             }
@@ -237,17 +237,17 @@ namespace torneTec.HostCoreServer
 
         private static string GetValue(Property property)
         {
-            Type type2 = property.Type;
+            Type parameterType = property.Type;
             object value = property.Value;
             Type type = property.Value.GetType();
-            string text;
-            if (!type2.Equals(type))
+            string typePrefix;
+            if (!parameterType.Equals(type))
             {
-                text = GetTypePrefix(type, true);
+                typePrefix = GetTypePrefix(type, true);
             }
             else
             {
-                text = "";
+                typePrefix = "";
             }
             Property[] constructorProperties = GetConstructorProperties(value);
             StringBuilder builder = new StringBuilder();
@@ -266,7 +266,7 @@ namespace torneTec.HostCoreServer
                     builder.Append(", ");
                 }
             }
-            return text + builder.ToString();
+            return typePrefix + builder.ToString();
         }
 
         private static string GetEnumerableValue(IEnumerable value)
@@ -298,18 +298,18 @@ namespace torneTec.HostCoreServer
 
         private static string GetConvertible(Property property)
         {
-            Type type2 = property.Type;
+            Type parameterType = property.Type;
             Type type = property.Value.GetType();
-            string text;
-            if (!type2.Equals(type))
+            string typePrefix;
+            if (!parameterType.Equals(type))
             {
-                text = GetTypePrefix(type, true);
+                typePrefix = GetTypePrefix(type, true);
             }
             else
             {
-                text = "";
+                typePrefix = "";
             }
-            return text + property.Value.ToString();
+            return typePrefix + property.Value.ToString();
         }
 
         private static string GetTypePrefix(Type type, bool withColon)

@@ -42,19 +42,19 @@ namespace torneTec.HostCoreServer
 		{
 			get
 			{
-				int num = name.IndexOf('\\');
-				if (num == -1)
+				int index = name.IndexOf('\\');
+				if (index == -1)
 				{
 					return collection[name];
 				}
-				string name2 = name.Substring(0, num);
-				string name3 = name.Substring(num + 1);
-				INamedElementCollection<IWorkingElement> namedElementCollection = collection[name2] as INamedElementCollection<IWorkingElement>;
+				string first = name.Substring(0, index);
+				string rest = name.Substring(index + 1);
+				INamedElementCollection<IWorkingElement> namedElementCollection = collection[first] as INamedElementCollection<IWorkingElement>;
 				if (namedElementCollection == null)
 				{
 					throw new ArgumentOutOfRangeException("name");
 				}
-				return namedElementCollection[name3];
+				return namedElementCollection[rest];
 			}
 			set
 			{
@@ -70,7 +70,7 @@ namespace torneTec.HostCoreServer
 				{
 					throw new ArgumentOutOfRangeException("name");
 				}
-				base.LastCheck = default(CheckResultCode?);
+				base.LastCheck = null;
 				ICollection<IWorkingElement> collection = value.Parent as ICollection<IWorkingElement>;
 				if (collection != null)
 				{
@@ -291,17 +291,17 @@ namespace torneTec.HostCoreServer
 
 		public bool TryGetElement(string name, out IWorkingElement element)
 		{
-			int num = name.IndexOf('\\');
-			if (num == -1)
+			int index = name.IndexOf('\\');
+			if (index == -1)
 			{
 				return collection.TryGetValue(name, out element);
 			}
-			string name2 = name.Substring(0, num);
-			string name3 = name.Substring(num + 1);
-			if (collection.TryGetValue(name2, out element))
+			string first = name.Substring(0, index);
+			string rest = name.Substring(index + 1);
+			if (collection.TryGetValue(first, out element))
 			{
 				INamedElementCollection<IWorkingElement> namedElementCollection = element as INamedElementCollection<IWorkingElement>;
-				if (namedElementCollection != null && namedElementCollection.TryGetElement(name3, out element))
+				if (namedElementCollection != null && namedElementCollection.TryGetElement(rest, out element))
 				{
 					return true;
 				}
@@ -312,39 +312,39 @@ namespace torneTec.HostCoreServer
 		public bool TryGetNode(string name, out IWorkingNode node)
 		{
 			IWorkingElement element;
-			bool flag = TryGetElement(name, out element);
-			if (flag)
+			bool result = TryGetElement(name, out element);
+			if (result)
 			{
 				node = (element as IWorkingNode);
 				if (node == null)
 				{
-					flag = false;
+					result = false;
 				}
 			}
 			else
 			{
 				node = null;
 			}
-			return flag;
+			return result;
 		}
 
 		public bool TryGetValue(string name, out IWorkingValue value)
 		{
 			IWorkingElement element;
-			bool flag = TryGetElement(name, out element);
-			if (flag)
+			bool result = TryGetElement(name, out element);
+			if (result)
 			{
 				value = (element as IWorkingValue);
 				if (value == null)
 				{
-					flag = false;
+					result = false;
 				}
 			}
 			else
 			{
 				value = null;
 			}
-			return flag;
+			return result;
 		}
 
 		System.Collections.IEnumerator IEnumerable.GetEnumerator()
@@ -355,20 +355,20 @@ namespace torneTec.HostCoreServer
 		private CheckResultCode InternalCheck(Func<IWorkingElement, CheckResultCode> check)
 		{
 			ResetLastCheckResult();
-			CheckResultCode checkResultCode = CheckResultCode.Ok;
+			CheckResultCode result = CheckResultCode.Ok;
 			foreach (IWorkingElement item in this)
 			{
-				CheckResultCode checkResultCode2 = check(item);
-				if (checkResultCode2 != CheckResultCode.Ok)
+				CheckResultCode subResult = check(item);
+				if (subResult != CheckResultCode.Ok)
 				{
 					base.LastCheckResult.AddResults(item.LastCheckResult);
 				}
-				checkResultCode |= checkResultCode2;
+				result |= subResult;
 			}
-			checkResultCode |= base.Check();
-			base.LastCheck = checkResultCode;
-			FireAction(this, new ValueCheckedActionEventArgs(checkResultCode));
-			return checkResultCode;
+			result |= base.Check();
+			base.LastCheck = result;
+			FireAction(this, new ValueCheckedActionEventArgs(result));
+			return result;
 		}
 
 		private void InternalCommit(Action<IWorkingElement> commit)

@@ -37,9 +37,9 @@ namespace torneTec.HostCoreServer
                 IgnoreProcessingInstructions = true,
                 IgnoreWhitespace = true,
             };
-            using (Stream stubFileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (Stream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                using (Stream dataFileStream = OpenStream(stubFileStream))
+                using (Stream dataFileStream = OpenStream(fileStream))
                 {
                     using (XmlReader xmlReader = XmlReader.Create(dataFileStream, settings))
                     {

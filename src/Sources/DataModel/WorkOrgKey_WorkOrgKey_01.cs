@@ -575,16 +575,16 @@ namespace torneTec.HostCoreServer
 				return elements.TryGetValue(name, out element);
 			}
 
-			var surfaceName = name.Substring(0, index);
-			var elementName = name.Substring(index + 1);
+			var first = name.Substring(0, index);
+			var rest = name.Substring(index + 1);
 
-			if (!elements.TryGetValue(surfaceName, out element))
+			if (!elements.TryGetValue(first, out element))
 			{
 				return false;
 			}
 
 			var namedElementsCollection = element as INamedElementCollection<IWorkingElement>;
-			return ((namedElementsCollection != null) && namedElementsCollection.TryGetElement(elementName,
+			return ((namedElementsCollection != null) && namedElementsCollection.TryGetElement(rest,
 																									out element));
 		}
 
